@@ -118,7 +118,7 @@ namespace DravoLix
             if ((e.Error != null) || (e.Cancelled == true))
             {
                 // show a pop up showing the error
-                MessageBox.Show("Could Not Connect To Update Server, Please Try Again Later. \nError:" + e.ToString(), "Contoso Launcher", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show("Could Not Connect To Update Server, Please Try Again Later. \nError:" + e.Error, "Contoso Launcher", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 
                 this.Dispatcher.Invoke(new Action(() =>
                 {
@@ -161,7 +161,7 @@ namespace DravoLix
                                 File.Delete(files[i]);
                             }
 
-                            string[] directories = Directory.GetDirectories(Prefix);
+                            string[] directories = Directory.GetDirectories(Prefix + "SpeedwayHeroes_Data\\");
                             for (int i = 0; i < directories.Length; i++)
                             {
                                 if (directories[i].CompareTo(Prefix + "SpeedwayHeroes_Data\\updater") != 0)
@@ -253,7 +253,7 @@ namespace DravoLix
             if ((e.Error != null) || (e.Cancelled == true))
             {
                 // show a pop up showing the error
-                MessageBox.Show("Could Not Connect To Update Server, Please Try Again Later. \nError:" + e.ToString(), "Contoso Launcher", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show("Could Not Connect To Update Server, Please Try Again Later. \nError:" + e.Error, "Contoso Launcher", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 
                 this.Dispatcher.Invoke(new Action(() =>
                 {
