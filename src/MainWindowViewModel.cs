@@ -129,6 +129,7 @@ namespace DravoLix
                 return;
             }
 
+            Exception failure = null;
             using (Stream fileStream = new MemoryStream(e.Result))
             {
                 using (var zip1 = new ZipArchive(fileStream))
@@ -206,6 +207,11 @@ namespace DravoLix
                                             throw new IOException("Entry is outside the game folder: " + entry.FullName);
                                         }
                                         new FileInfo(targetPath).Directory.Create();
+                                        if (entry.Name.Length == 0)
+                                        {
+                                            // a directory entry: its folder is made, there is nothing to copy
+                                            continue;
+                                        }
                                         using (Stream destination = entry.Open())
                                         using (FileStream target = new FileStream(targetPath, FileMode.Create))
                                             destination.CopyTo(target);
@@ -215,6 +221,7 @@ namespace DravoLix
 
                             catch (Exception zipEx)
                             {
+                                failure = zipEx;
                                 this.Dispatcher.Invoke(new Action(() =>
                                 {
                                     Status = zipEx.ToString();
@@ -224,6 +231,17 @@ namespace DravoLix
 
                         }
                     }
+                }
+
+                // an entry could not be unpacked: show its error and don't launch a partly updated game
+                if (failure != null)
+                {
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        Status = failure.ToString();
+                        PercentFinished = 0;
+                    }));
+                    return;
                 }
 
                 // launch game
