@@ -97,8 +97,10 @@ namespace DravoLix
             }
             try
             {
-                StreamReader init = new StreamReader(File.Open("config.txt", FileMode.Open));
-                config = init.ReadLine();
+                using (StreamReader init = new StreamReader(File.Open("config.txt", FileMode.Open)))
+                {
+                    config = init.ReadLine() ?? "internal";
+                }
             }
             catch
             {
@@ -392,9 +394,9 @@ namespace DravoLix
             {
                 Process.Start(Prefix + "SpeedwayHeroes.exe");
             }
-            catch
+            catch (Exception ex)
             {
-    
+                MessageBox.Show("Could Not Launch The Game. \nError:" + ex, "Contoso Launcher", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
             Application.Current.Shutdown();
         }
