@@ -134,9 +134,9 @@ namespace DravoLix
             Exception failure = null;
             using (Stream fileStream = new MemoryStream(e.Result))
             {
-                using (var zip1 = new ZipArchive(fileStream))
+                using (var zip = new ZipArchive(fileStream))
                 {
-                    if (zip1.Entries.Any())
+                    if (zip.Entries.Any())
                     {
                         //Delete old data
                         this.Dispatcher.Invoke(new Action(() =>
@@ -188,7 +188,7 @@ namespace DravoLix
                         }
 
 
-                        foreach (var entry in zip1.Entries)
+                        foreach (var entry in zip.Entries)
                         {
                             try
                             {
@@ -214,9 +214,9 @@ namespace DravoLix
                                             // a directory entry: its folder is made, there is nothing to copy
                                             continue;
                                         }
-                                        using (Stream destination = entry.Open())
+                                        using (Stream source = entry.Open())
                                         using (FileStream target = new FileStream(targetPath, FileMode.Create))
-                                            destination.CopyTo(target);
+                                            source.CopyTo(target);
                                     }
                                 }
                             }
@@ -293,13 +293,13 @@ namespace DravoLix
             {
                 using (Stream stream = new MemoryStream(e.Result))
                 {
-                    StreamReader streamReader = new StreamReader(stream);
+                    StreamReader currentReader = new StreamReader(stream);
 
-                    string currentVersion = streamReader.ReadLine();
+                    string currentVersion = currentReader.ReadLine();
                     string myVersion;
-                    using (StreamReader streamReader2 = new StreamReader(File.Open(Prefix + "SpeedwayHeroes_Data\\version.txt", FileMode.Open)))
+                    using (StreamReader versionReader = new StreamReader(File.Open(Prefix + "SpeedwayHeroes_Data\\version.txt", FileMode.Open)))
                     {
-                        myVersion = streamReader2.ReadLine();
+                        myVersion = versionReader.ReadLine();
                     }
                     this.Dispatcher.Invoke(new Action(() =>
                     {
