@@ -303,7 +303,6 @@ namespace DravoLix
                     }
                     this.Dispatcher.Invoke(new Action(() =>
                     {
-                        bool update = false;
                         if (config.CompareTo("public") == 0)
                         {
                             currentVersion = currentVersion.Split('.')[0];
@@ -317,10 +316,6 @@ namespace DravoLix
                             myVersion = myVersionMajor + "." + myVersion.Split('.')[1];
                         }
                         if (myVersion.CompareTo(currentVersion) != 0)
-                        {
-                            update = true;
-                        }
-                        if (update)
                         {
                             VersionString = "Updating Speedway Heroes to v" + currentVersion;
                             Status = "New Version (v" + currentVersion + ") Found, Starting Download.";
